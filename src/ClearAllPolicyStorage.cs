@@ -1,0 +1,41 @@
+using System;
+using Lagash.Xacml.Core.Policy;
+using System.Reflection;
+using MinoTia.Tracing;
+using System.Data.SqlClient;
+using System.Diagnostics;
+
+namespace MinoTia.Security.Authorization.AuthorizationSubscriber
+{
+    /// <summary>
+    /// Handles "ClearAll" by calling a stored procedure that takes no parameters; the policy
+    /// element's contents are ignored.
+    /// </summary>
+    internal class ClearAllPolicyStorage : PolicyStorageBase
+    {
+        public override void SavePolicy(PolicyElementReadWrite policyElement)
+        {
+            DateTime timeEntered = DateTime.UtcNow;
+            if (IWTrace.IsEntryEnabled) IWTrace.Entry(System.Reflection.MethodBase.GetCurrentMethod(), timeEntered);
+            try
+            {
+                try
+                {
+                    // The null cast selects the SqlParameter[] overload, which passes no
+                    // parameters.
+                    db.ExecuteNonQuery("AUTHZ_CLEAR_ALL_POLICIES", (SqlParameter[])null);
+                }
+                catch (Exception ex)
+                {
+                    // Only the message is traced. The exception is swallowed, so Notification's
+                    // LogError never sees it.
+                    Trace.WriteLine(ex.Message);
+                }
+            }
+            finally
+            {
+                if (IWTrace.IsExitEnabled) IWTrace.Exit(System.Reflection.MethodBase.GetCurrentMethod(), DateTime.UtcNow, timeEntered);
+            }
+        }
+    }
+}

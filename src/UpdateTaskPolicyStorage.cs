@@ -1,0 +1,49 @@
+using System;
+using System.Collections.Generic;
+using Lagash.Xacml.Core.Policy;
+using System.Reflection;
+using MinoTia.Tracing;
+using System.Data.SqlClient;
+using System.Data;
+using System.Diagnostics;
+
+namespace MinoTia.Security.Authorization.AuthorizationSubscriber
+{
+    /// <summary>
+    /// Renames tasks through the shared action-update procedure, using "taskId" and "taskName".
+    /// </summary>
+    internal class UpdateTaskPolicyStorage : PolicyStorageBase
+    {
+        public override void SavePolicy(PolicyElementReadWrite policyElement)
+        {
+            DateTime timeEntered = DateTime.UtcNow;
+            if (IWTrace.IsEntryEnabled) IWTrace.Entry(System.Reflection.MethodBase.GetCurrentMethod(), timeEntered);
+            try
+            {
+                try
+                {
+                    Dictionary<string, string>[] actions = GetActions(policyElement);
+                    SqlParameter p1 = new SqlParameter("ID", SqlDbType.UniqueIdentifier);
+                    SqlParameter p2 = new SqlParameter("NAME", SqlDbType.NVarChar);
+
+                    // The same parameter objects are reused on each pass; their values are
+                    // overwritten every time.
+                    foreach (Dictionary<string, string> action in actions)
+                    {
+                        p1.Value = new Guid(action["taskId"]);
+                        p2.Value = action["taskName"];
+                        db.ExecuteNonQuery("AUTHZ_UPD_ACTION", p1, p2);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Trace.WriteLine(ex.Message);
+                }
+            }
+            finally
+            {
+                if (IWTrace.IsExitEnabled) IWTrace.Exit(System.Reflection.MethodBase.GetCurrentMethod(), DateTime.UtcNow, timeEntered);
+            }
+        }
+    }
+}
