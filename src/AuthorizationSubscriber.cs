@@ -7,7 +7,6 @@ using Lagash.Xacml.Core;
 using Lagash.Xacml.Core.Policy;
 
 using MinoTia.Security.Authorization.DataUtil;
-using MinoTia.Security.Authorization.AuthorizationService;
 using MinoTia.Tracing;
 
 

@@ -19,8 +19,10 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber
         #region Policy Store methods
         /// <summary>
         /// Two-way operation with a wildcard reply action, so the caller waits for the handler to
-        /// finish before the call returns.
+        /// finish before the call returns. Mono's WCF reads [XmlSerializerFormat] on the operation
+        /// only, so it stands here as well as on the contract.
         /// </summary>
+        [XmlSerializerFormat]
         [OperationContract(
             IsOneWay = false,
             Action = "urn:minotia.ro:security:authorization:authorizationsubscriber:Notification",
