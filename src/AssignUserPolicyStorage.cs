@@ -39,6 +39,7 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber
             catch (Exception x)
             {
                 System.Diagnostics.Trace.WriteLine(x.Message);
+                throw;
             }
             finally { if (IWTrace.IsExitEnabled) IWTrace.Exit(MethodInfo.GetCurrentMethod(), DateTime.UtcNow, start); }
         }

@@ -27,9 +27,10 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber
                 }
                 catch (Exception ex)
                 {
-                    // Only the message is traced. The exception is swallowed, so Notification's
-                    // LogError never sees it.
+                    // The message is traced and the exception passed on, so Notification's
+                    // LogError logs it.
                     Trace.WriteLine(ex.Message);
+                    throw;
                 }
             }
             finally

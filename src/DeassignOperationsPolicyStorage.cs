@@ -27,7 +27,7 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber
                     Dictionary<string, string> task = null;
 
                     // The first action with "taskId" is the group. With no such action, the loop
-                    // below fails on task["taskId"] and the error is only traced.
+                    // below fails on task["taskId"] and the error is passed on to Notification.
                     foreach (Dictionary<string, string> action in actions)
                     {
                         if (action.ContainsKey("taskId"))
@@ -55,6 +55,7 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber
                 catch (Exception ex)
                 {
                     Trace.WriteLine(ex.Message);
+                    throw;
                 }
             }
             finally

@@ -36,6 +36,7 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber
                 catch (Exception ex)
                 {
                     Trace.WriteLine(ex.Message);
+                    throw;
                 }
             }
             finally

@@ -26,7 +26,8 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber
                     Dictionary<string, string>[] actions = GetActions(policyElement);
                     SqlParameter p1 = new SqlParameter("ID", SqlDbType.UniqueIdentifier);
 
-                    // Rows deleted before a failure stay deleted; the exception is only traced.
+                    // Rows deleted before a failure stay deleted; the exception is passed on to
+                    // Notification.
                     foreach (Dictionary<string, string> action in actions)
                     {
                         p1.Value = new Guid(action["taskId"]);
@@ -36,6 +37,7 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber
                 catch (Exception ex)
                 {
                     Trace.WriteLine(ex.Message);
+                    throw;
                 }
             }
             finally

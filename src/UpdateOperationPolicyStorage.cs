@@ -39,6 +39,7 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber
                 catch (Exception ex)
                 {
                     Trace.WriteLine(ex.Message);
+                    throw;
                 }
             }
             finally

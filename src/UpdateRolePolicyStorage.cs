@@ -27,7 +27,7 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber
                     SqlParameter p2 = new SqlParameter("NAME", SqlDbType.NVarChar);
 
                     // One stored-procedure call per subject, in array order; the first exception
-                    // stops the rest and is only traced.
+                    // stops the rest and is passed on to Notification.
                     foreach (Dictionary<string, string> subject in subjects)
                     {
                         p1.Value = new Guid(subject["roleId"]);
@@ -38,6 +38,7 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber
                 catch (Exception ex)
                 {
                     Trace.WriteLine(ex.Message);
+                    throw;
                 }
             }
             finally

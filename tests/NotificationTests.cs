@@ -150,6 +150,32 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber.Tests
                 Send("ClearPermissionsForResource", Items("Resource", new[] { "resourceRoot", "resourceExtension" }, Resources)));
         }
 
+        [Theory]
+        [InlineData("AddRole")]
+        [InlineData("UpdateRole")]
+        [InlineData("DeleteRole")]
+        [InlineData("AddTask")]
+        [InlineData("UpdateTask")]
+        [InlineData("DeleteTask")]
+        [InlineData("AddOperation")]
+        [InlineData("UpdateOperation")]
+        [InlineData("DeleteOperation")]
+        [InlineData("AssignOperations")]
+        [InlineData("DeassignOperations")]
+        [InlineData("GrantPermission")]
+        [InlineData("RevokePermission")]
+        [InlineData("InsertPermissionForResourceAndOperation")]
+        [InlineData("DeletePermissionForResourceAndOperation")]
+        [InlineData("ClearPermissionsForResource")]
+        [InlineData("AssignUser")]
+        [InlineData("DeassignUser")]
+        public void FailureInAJobReachesNotificationsLog(string policyId)
+        {
+            Assert.Empty(Send(policyId, "<Subjects><Subject/></Subjects><Resources><Resource/></Resources><Actions><Action/></Actions>"));
+            Assert.Contains("====================", trace.ToString());
+            Assert.Contains("at MinoTia.Security.Authorization.AuthorizationSubscriber." + policyId + "PolicyStorage.SavePolicy", trace.ToString());
+        }
+
         [Fact]
         public void MalformedGuidStopsTheItemsAfterIt()
         {
