@@ -2,7 +2,6 @@ using System;
 using Lagash.Xacml.Core.Policy;
 using System.Reflection;
 using MinoTia.Tracing;
-using System.Data.SqlClient;
 using System.Diagnostics;
 
 namespace MinoTia.Security.Authorization.AuthorizationSubscriber
@@ -21,9 +20,7 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber
             {
                 try
                 {
-                    // The null cast selects the SqlParameter[] overload, which passes no
-                    // parameters.
-                    db.ExecuteNonQuery("AUTHZ_CLEAR_ALL_POLICIES", (SqlParameter[])null);
+                    db.ExecuteNonQuery("AUTHZ_CLEAR_ALL_POLICIES");
                 }
                 catch (Exception ex)
                 {

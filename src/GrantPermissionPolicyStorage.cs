@@ -28,9 +28,6 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber
                     Dictionary<string, string>[] resources = GetResources(policyElement);
                     Dictionary<string, string>[] subjects = GetSubjects(policyElement);
                     Dictionary<string, string>[] actions = GetActions(policyElement);
-                    Dictionary<string, string> resource;
-                    Dictionary<string, string> subject;
-                    Dictionary<string, string> action;
 
                     SqlParameter p1 = new SqlParameter("RESOURCE_ROOT", SqlDbType.NVarChar);
                     SqlParameter p2 = new SqlParameter("RESOURCE_EXTENSION", SqlDbType.NVarChar);
@@ -42,20 +39,17 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber
                     // The number of inserts is subjects × resources × actions; for example 2
                     // roles, 3 resources and 4 actions give 24 calls. If any array is empty,
                     // nothing is inserted.
-                    foreach (Dictionary<string, string> s in subjects)
+                    foreach (Dictionary<string, string> subject in subjects)
                     {
-                        subject = s;
                         p3.Value = subject["roleId"];
 
-                        foreach (Dictionary<string, string> r in resources)
+                        foreach (Dictionary<string, string> resource in resources)
                         {
-                            resource = r;
                             p1.Value = resource["resourceRoot"];
                             p2.Value = resource["resourceExtension"];
 
-                            foreach (Dictionary<string, string> a in actions)
+                            foreach (Dictionary<string, string> action in actions)
                             {
-                                action = a;
                                 p4.Value = action["actionId"];
 
                                 // A failure stops every remaining combination, and rows already

@@ -25,9 +25,6 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber
                     Dictionary<string, string>[] actions = GetActions(policyElement);
                     SqlParameter p1 = new SqlParameter("ID", SqlDbType.UniqueIdentifier);
                     SqlParameter p2 = new SqlParameter("NAME", SqlDbType.NVarChar);
-                    // Only ID and NAME are passed to the procedure; this parameter is never given
-                    // a value or sent.
-                    SqlParameter p3 = new SqlParameter("IS_GROUP", SqlDbType.Bit);
 
                     foreach (Dictionary<string, string> action in actions)
                     {

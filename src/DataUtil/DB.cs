@@ -16,8 +16,8 @@ namespace MinoTia.Security.Authorization.DataUtil
         private readonly string connectionString = ConfigurationManager.ConnectionStrings["Authorization"].ConnectionString;
 
         /// <summary>
-        /// Runs one stored procedure; a null array sends no parameters. The parameters are taken
-        /// off the command afterwards, so the caller may send the same objects again.
+        /// Runs one stored procedure. The parameters are taken off the command afterwards, so the
+        /// caller may send the same objects again.
         /// </summary>
         public void ExecuteNonQuery(string storedProcedure, params SqlParameter[] parameters)
         {
@@ -29,7 +29,7 @@ namespace MinoTia.Security.Authorization.DataUtil
                 using (SqlCommand command = new SqlCommand(storedProcedure, connection))
                 {
                     command.CommandType = CommandType.StoredProcedure;
-                    if (parameters != null) command.Parameters.AddRange(parameters);
+                    command.Parameters.AddRange(parameters);
                     try
                     {
                         connection.Open();
