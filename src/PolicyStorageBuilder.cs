@@ -13,9 +13,7 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber
     {
         /// <summary>
         /// Matching is exact and case-sensitive because it is a string switch. An Id not listed
-        /// here, including null, returns null rather than throwing. The RevokePermission,
-        /// resource-permission and user cases need their classes to exist elsewhere in this partial
-        /// class set, since none are defined in these files.
+        /// here, including null, returns null rather than throwing.
         /// </summary>
         public static PolicyStorageBase CreatePolicyStorage(string policyId)
         {

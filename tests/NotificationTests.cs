@@ -97,7 +97,7 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber.Tests
         [InlineData("DeleteRole", "AUTHZ_DEL_ROLE @ID={0}")]
         [InlineData("AssignUser", "AUTHZ_INS_USER_ROLE @USER_ID={2} @ROLE_ID={0}")]
         [InlineData("DeassignUser", "AUTHZ_DEL_USER_ROLE @USER_ID={2} @ROLE_ID={0}")]
-        public void SubjectJobsCallOncePerSubject(string policyId, string call)
+        public void SubjectChangesCallOncePerSubject(string policyId, string call)
         {
             string[] calls = Send(policyId, Items("Subject", new[] { "roleId", "roleName", "userId" }, Roles));
             Assert.Equal(Roles.Select(role => string.Format(call, role)), calls);
@@ -110,7 +110,7 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber.Tests
         [InlineData("AddOperation", "operation", "AUTHZ_INS_ACTION @ID={0} @NAME={1} @IS_GROUP=False")]
         [InlineData("UpdateOperation", "operation", "AUTHZ_UPD_ACTION @ID={0} @NAME={1}")]
         [InlineData("DeleteOperation", "operation", "AUTHZ_DEL_ACTION @ID={0}")]
-        public void ActionJobsCallOncePerAction(string policyId, string kind, string call)
+        public void ActionChangesCallOncePerAction(string policyId, string kind, string call)
         {
             string[] calls = Send(policyId, Items("Action", new[] { kind + "Id", kind + "Name" }, Actions));
             Assert.Equal(Actions.Select(action => string.Format(call, action)), calls);
@@ -119,7 +119,7 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber.Tests
         [Theory]
         [InlineData("AssignOperations", "AUTHZ_INS_ACTION_GROUP")]
         [InlineData("DeassignOperations", "AUTHZ_DEL_ACTION_GROUP")]
-        public void OperationJobsLinkEachOperationToTheTask(string policyId, string procedure)
+        public void OperationChangesLinkEachOperationToTheTask(string policyId, string procedure)
         {
             string target = "<Actions><Action><Match AttributeId='operationId'>" + A1 + "</Match></Action>"
                 + "<Action><Match AttributeId='taskId'>" + T1 + "</Match></Action>"
@@ -132,7 +132,7 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber.Tests
         [InlineData("InsertPermissionForResourceAndOperation", "AUTHZ_INS_POLICY @RESOURCE_ROOT={0} @RESOURCE_EXTENSION={1} @ROLE_ID={2} @ACTION_ID={3}")]
         [InlineData("DeletePermissionForResourceAndOperation", "AUTHZ_DEL_POLICY @RESOURCE_ROOT={0} @RESOURCE_EXTENSION={1} @ROLE_ID={2} @ACTION_ID={3}")]
         [InlineData("RevokePermission", "AUTHZ_DEL_POLICY_BY_ACTIONNAME @RESOURCE_ROOT={0} @RESOURCE_EXTENSION={1} @ROLE_ID={2} @ACTION_NAME={4}")]
-        public void PermissionJobsCallForEachRoleResourceAndAction(string policyId, string call)
+        public void PermissionChangesCallForEachRoleResourceAndAction(string policyId, string call)
         {
             string[] calls = Send(policyId, Items("Subject", new[] { "roleId" }, Roles)
                 + Items("Resource", new[] { "resourceRoot", "resourceExtension" }, Resources)
@@ -142,7 +142,7 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber.Tests
         }
 
         [Fact]
-        public void ClearJobsEmptyTheStoreAndEachResource()
+        public void ClearChangesEmptyTheStoreAndEachResource()
         {
             Assert.Equal(new[] { "AUTHZ_CLEAR_ALL_POLICIES" }, Send("ClearAll", ""));
             lock (TdsServer.Calls) TdsServer.Calls.Clear();
@@ -169,7 +169,7 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber.Tests
         [InlineData("ClearPermissionsForResource")]
         [InlineData("AssignUser")]
         [InlineData("DeassignUser")]
-        public void FailureInAJobReachesNotificationsLog(string policyId)
+        public void FailureInAChangeReachesNotificationsLog(string policyId)
         {
             Assert.Empty(Send(policyId, "<Subjects><Subject/></Subjects><Resources><Resource/></Resources><Actions><Action/></Actions>"));
             Assert.Contains("====================", trace.ToString());
